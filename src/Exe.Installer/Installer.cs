@@ -67,7 +67,9 @@ namespace SyvoVex.Exe.Installer
             var isUninstall = false;
             var msiExecArgs = "";
 
-            var commandLine = string.Join(" ", args);
+            // Quote again a /v value whose quotes the shell stripped, so all its space-separated parts stay in it
+            var commandLine = string.Join(" ", args.Select(arg => Regex.Replace(arg, @"^([/-][vV])([^""].*\s.*)$",
+                m => $"{m.Groups[1].Value}\"{m.Groups[2].Value.Replace("\"", "\\\"")}\"", RegexOptions.Singleline)));
             var i = 0;
             while (i < commandLine.Length)
             {

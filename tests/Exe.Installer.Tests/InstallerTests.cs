@@ -69,6 +69,7 @@ namespace SyvoVex.Exe.Installer.Tests
 
         [Theory]
         [InlineData(new[] { "/v\"ADDLOCAL=Core,Docs /passive\"" }, "ADDLOCAL=Core,Docs /passive")]
+        [InlineData(new[] { "/vADDLOCAL=Core INSTALLDIR=\"C:\\My App\"", "/s" }, "ADDLOCAL=Core INSTALLDIR=\"C:\\My App\" /qn")]
         [InlineData(new[] { "ADDLOCAL=Core" }, "ADDLOCAL=Core")]
         [InlineData(new[] { "/v\"/quite\"" }, "/quiet")]
         [InlineData(new[] { "/s" }, "/qn")]
