@@ -237,11 +237,11 @@ namespace SyvoVex.Exe.Installer
         /// <summary>Finds the first MSI resource embedded in this assembly.</summary>
         public static string FindMsiResourceName()
         {
-            var msiExtRes = typeof(Installer).Assembly.GetManifestResourceNames().FirstOrDefault(name => name.EndsWith(MsiExtension, StringComparison.OrdinalIgnoreCase));
-            if (string.IsNullOrEmpty(msiExtRes))
+            var msiResourceName = typeof(Installer).Assembly.GetManifestResourceNames().FirstOrDefault(name => name.EndsWith(MsiExtension, StringComparison.OrdinalIgnoreCase));
+            if (string.IsNullOrEmpty(msiResourceName))
                 throw new InvalidOperationException("Embedded MSI resource not found in assembly.");
-            Console.WriteLine($"Found MSI resource: {msiExtRes}");
-            return msiExtRes;
+            Console.WriteLine($"Found MSI resource: {msiResourceName}");
+            return msiResourceName;
         }
 
         /// <summary>
